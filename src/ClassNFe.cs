@@ -220,11 +220,11 @@ public class ClassNFe
                 {
                     erro_out = 1;
                     if(mo1 == "") erro_out = 0;
-                    if(tpR21 == 1 && File.Exists(fn33) == false) erro_out = 0;
+                    if(tpR21 == 1 && BD1.FileExists(fn33) == false) erro_out = 0;
                     // For receipt and query, an existing signed copy in Dir2 is reused instead of
                     // re-signing. Setting erro_out to 0 makes the send use the unsigned original
                     // fn1.
-                    if(Cmd_R.tpNF == 0 && (iRTS == 202 || iRTS == 203) && File.Exists(fn1x) == true) erro_out = 0;
+                    if(Cmd_R.tpNF == 0 && (iRTS == 202 || iRTS == 203) && BD1.FileExists(fn1x) == true) erro_out = 0;
 
                     // The unsigned path still hands the PIN to the certificate so that the TLS
                     // client authentication in the web service call can use it.
@@ -589,13 +589,13 @@ public class ClassNFe
 					else if((ctr == 202 || ctr == 203) && (fl_nfe02 == "100" || fl_nfe02 == "150"))
 					{
 						nfeFinEnv = NameXml900(cmd1.di3, fna1);
-						if(ctr == 203 && File.Exists(fnaux) == false)
+						if(ctr == 203 && BD1.FileExists(fnaux) == false)
 						{
 							erroCarquivo = 1;
 							goto lb_carq;
 						}
 
-						if(ctr == 203 && File.Exists(nfeFinEnv) == true)
+						if(ctr == 203 && BD1.FileExists(nfeFinEnv) == true)
 						{
 							erroCarquivo = 1;
 							goto lb_carq;
@@ -952,7 +952,7 @@ public class ClassNFe
 							goto lb_carq;
 						}
 
-						if(ctr == 1203 && File.Exists(nfeFinEnv))
+						if(ctr == 1203 && BD1.FileExists(nfeFinEnv))
 						{
 							erroCarquivo = 1;
 							goto lb_carq;
