@@ -287,8 +287,9 @@ public class ClassNFe
 
     /// <summary>
     /// Inserts infNFeSupl (model 65) or infMDFeSupl (model 58) right after the closing info tag of
-    /// the signed file. It returns 1 when nothing had to be done: other models, or an action in the
-    /// listed set. It returns 0 on any failure and then deletes the file.
+    /// the signed file, for the actions that sign a document (201, 202, 203, 209, 210). It returns 1
+    /// when nothing had to be done: other models or actions. It returns 0 on any failure and then
+    /// deletes the file.
     /// </summary>
     public int infNFeSupl(Cmd1 cmd1, string fn2, int ctr)
     {
@@ -303,7 +304,7 @@ public class ClassNFe
         chN46 = Xml2.GetTag2(Xmldoc1, "mod", 0);
         if((chN46 == m58 || chN46 == m65))
         {
-            if((ctr == 201 || ctr == 202 || ctr == 203 || ctr == 209 || (ctr == 210)) == false)
+            if(ctr == 201 || ctr == 202 || ctr == 203 || ctr == 209 || (ctr == 210))
             {
                 // From here ret stays 0 until the rewritten file is saved, so every early exit
                 // removes fn2.
