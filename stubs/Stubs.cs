@@ -67,7 +67,7 @@ static class Stubs
         method = method.Substring(method.LastIndexOf('/') + 1).TrimEnd('"');
         string r;
         if(op.LocalName == "AutClient1")
-            r = "<Aut><Dat>" + DateTime.Now.ToString("yyyy-MM-dd") + "</Dat><Msg>Código " + Esc(Tag(op, "Code")) + " não autorizado.</Msg></Aut>";
+            r = "<Aut><Dat>" + DateTime.Now.ToString("yyyy-MM-dd") + "</Dat><Msg>Código " + SecurityElement.Escape(Tag(op, "Code")) + " não autorizado.</Msg></Aut>";
         else if(op.LocalName == "AreaClient1")
             r = Area(op);
         else
@@ -302,8 +302,6 @@ static class Stubs
     static string Doc(string mdfe, string ch) { return Path.Combine(Dir, mdfe == "MDF-e" ? "mdfe" : "nfe", ch + ".xml"); }
 
     static XmlDocument Load(string f) { XmlDocument d = new XmlDocument(); d.Load(f); return d; }
-
-    static string Esc(string s) { return SecurityElement.Escape(s); }
 
     static string Seq()
     {
