@@ -452,11 +452,20 @@ public class ClassNFe
             // tpNF above 1 the tag name is empty.
             string ndfe = Xml2.GetTag2(Xmldoc1, cmd1.tpNF == 0 ? (cmd1.mod == m58 ? (ctr == 201 ? "nMDF" : "chMDFe") : ctr == 201 ? "nNF" : "chNFe") : (cmd1.tpNF == 1 ? "nDPS" : ""), 0);
 
+            // A receipt run started directly takes the version and the receipt number from the
+            // file itself.
+            if(cmd1.tpNF == 0 && ctr == 202)
+            {
+                TagVers = Xml2.GetAtt1(Xmldoc1, cmd1.mod == m58 ? "infMDFe" : "enviNFe", "versao", 0);
+                RetWS2 = Xml2.GetTag2(Xmldoc1, "nRec", -1);
+            }
+
             while(true)
             {
                 #region LoteNF
                 // Receipt polling builds its own request from TagVers and RetWS2, which the send
-                // reply (cStat 103) supplies. From the second poll on it waits 1 s between calls.
+                // reply (cStat 103) or the file of a direct receipt run supplies. From the second
+                // poll on it waits 1 s between calls.
                 if(cmd1.tpNF == 0 && ctr == 202)
                 {
                     protNF = protNF + 1;

@@ -131,6 +131,10 @@ public class JobTests : IClassFixture<StubFixture>
         Assert.True(Verifies(d));
         Assert.Contains("<cStat>103</cStat>", Text("Log0.txt"));
         Assert.False(File.Exists(Path.Combine(Work, "in/nf1.xml")));
+        // A receipt run started directly takes the receipt number from its file.
+        Put("rec.xml", Envi("0", "<nRec>" + Tag(Load("Log0.txt"), "nRec") + "</nRec>" + NFe("55", 1)));
+        Assert.Equal(1, NFeWeb("202", "55"));
+        Assert.Equal("100", Tag(Load("out3/rec.xml"), "cStat"));
     }
 
     [Fact]
