@@ -103,7 +103,7 @@ public class ClassElrivik
              if (Xml2.GetTag2(Xml1, "Ret", 0) == "1") Ret = 1;
              else R1 = Xml2.GetTag2(Xml1, "Msg", 0);
         }
-        catch (Exception) { R1 = "Erro em Cliente"; }
+        catch (Exception e) { R1 = "Erro em Cliente: " + e.Message; }
         Vai_Embora: if (Ret == 0) BD1.SaveFileW1(BD1.NameRet(), R1);
         return Ret;
     }
