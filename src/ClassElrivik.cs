@@ -79,7 +79,7 @@ public class ClassElrivik
     public int AreaClient() //Synchronizy
     {  //Interpreta a Ws
         int    Ret=0;
-        string Layout=null, aClient1 = "aClient1";
+        string Layout=null;
         string Code, Corp, Fna1, Fna2;
         string File1;
         string R1 = "";  
@@ -98,7 +98,7 @@ public class ClassElrivik
              cAreaClient = new Elrivik100.AreaClientA();
              cAreaClient.Timeout = 15000;
              File1 = BD1.ReadFile1(Fna1);
-             XmlOuter = cAreaClient.AreaClient1(Layout, aClient1, Code, Corp, Fna2, File1);
+             XmlOuter = cAreaClient.AreaClient1(Layout, "aClient1", Code, Corp, Fna2, File1);
              File1 = XmlOuter.OuterXml; Xml1.LoadXml(File1);
              if (Xml2.GetTag2(Xml1, "Ret", 0) == "1") Ret = 1;
              else R1 = Xml2.GetTag2(Xml1, "Msg", 0);

@@ -169,7 +169,7 @@ public class ClassNFe
             // Only the municipal layouts (tpNF >= 1) need cMun. For tpNF 0 it is forced to empty.
             if(Cmd_R.tpNF >= 1)
             {
-                Cmd_R.cMun = Conio.GetCmdItem2((iRTS == 210) ? "cMun" : "cMun");
+                Cmd_R.cMun = Conio.GetCmdItem2("cMun");
                 if(Cmd_R.cMun == "") goto lb_out;
             }
             else
@@ -968,7 +968,7 @@ public class ClassNFe
 							goto lb_carq;
 						}
 
-						RetWS1 = Xml2.GetTag1(Xmldoc2, (ctr == 201 ? "NFSe" : ctr == 1203 ? "NFSe" : ""), -1);
+						RetWS1 = Xml2.GetTag1(Xmldoc2, "NFSe", -1);
 						// The NFSe element is stored with a fresh declaration whose encoding flag
 						// follows DetectaUtf. Without the element, the whole reply is kept.
 						RetWS = (RetWS1 == "" ? Xmldoc2.OuterXml : Xml2.CabXml1Utf(Conio.DetectaUtf(RetWS1) == 2 ? 1 : 0) + RetWS1);
