@@ -95,7 +95,7 @@ public class ClassNFe
     public int NFeWeb()
     {
         Cmd1 Cmd_R;
-        int  iRTS, erro_out;
+        int  iRTS, assina;
         int  ret = 0;
         string s, mo1, ve1, fn1, fn1x, fn2;
         DirectoryInfo di1;
@@ -197,44 +197,44 @@ public class ClassNFe
 
             foreach(FileInfo dia in di1a)
             {
-                string fn33;
-                int    tpR21;
+                string fnTmp;
+                int    useTmp;
 
                 fn2 = NameXml100(dia.Name);
                 fn1 = Cmd_R.di1 + "\\" + dia.Name;
                 fn1x = Cmd_R.di2 + "\\" + dia.Name;
 
                 // For a query (203), the signed input is the ".tmp" file next to the original and
-                // not the ".xml" itself, so tpR21 switches both the source and the cleanup paths.
-                tpR21 = (Cmd_R.tpNF == 0 && iRTS == 203) ? 1 : 0;
-                if(tpR21 == 1)
-                    fn33 = NameXml203(Cmd_R.di1, fn2);
+                // not the ".xml" itself, so useTmp switches both the source and the cleanup paths.
+                useTmp = (Cmd_R.tpNF == 0 && iRTS == 203) ? 1 : 0;
+                if(useTmp == 1)
+                    fnTmp = NameXml203(Cmd_R.di1, fn2);
                 else
-                    fn33 = "";
+                    fnTmp = "";
 
-                // With no certificate selected, nothing is signed or sent and erro_out stays 0.
+                // With no certificate selected, nothing is signed or sent and assina stays 0.
                 // The file still goes through the cleanup below.
                 if(x509c2 == null)
-                    erro_out = 0;
+                    assina = 0;
                 else
                 {
-                    erro_out = 1;
-                    if(mo1 == "") erro_out = 0;
-                    if(tpR21 == 1 && BD1.FileExists(fn33) == false) erro_out = 0;
+                    assina = 1;
+                    if(mo1 == "") assina = 0;
+                    if(useTmp == 1 && BD1.FileExists(fnTmp) == false) assina = 0;
                     // For receipt and query, an existing signed copy in Dir2 is reused instead of
-                    // re-signing. Setting erro_out to 0 makes the send use the unsigned original
+                    // re-signing. Setting assina to 0 makes the send use the unsigned original
                     // fn1.
-                    if(Cmd_R.tpNF == 0 && (iRTS == 202 || iRTS == 203) && BD1.FileExists(fn1x) == true) erro_out = 0;
+                    if(Cmd_R.tpNF == 0 && (iRTS == 202 || iRTS == 203) && BD1.FileExists(fn1x) == true) assina = 0;
 
                     // The unsigned path still hands the PIN to the certificate so that the TLS
                     // client authentication in the web service call can use it.
-                    if(erro_out == 0)
+                    if(assina == 0)
                         CerD.SetPassCert(x509c2, Cmd_R.xPin);
                     else
                     {
                         BD1.SetStatus(DiaL, "Assinando");
 
-                        s = (tpR21 == 1 ? fn33 : fn1);
+                        s = (useTmp == 1 ? fnTmp : fn1);
                         // Action 204 passes 99 instead of 1 as the last argument. Events take a
                         // different signing mode from the other documents.
                         if(CerD.SignFileXml(DiaL, s, fn1x, x509c2, Cmd_R.xPin, 1, 0, ve1, 0, mo1, 0, mo1, "Id", 0,
@@ -255,8 +255,8 @@ public class ClassNFe
                     if(iRTS == 209 || iRTS == 210)
                         ret = ret + 1;
                     else
-                        ret = ret + EnviaNFe1(DiaL, Cmd_R, iRTS, x509c2, (erro_out == 0 || tpR21 == 1 ? fn1 : fn1x),
-                                (tpR21 == 1 ? fn1x : ""), fn2);
+                        ret = ret + EnviaNFe1(DiaL, Cmd_R, iRTS, x509c2, (assina == 0 || useTmp == 1 ? fn1 : fn1x),
+                                (useTmp == 1 ? fn1x : ""), fn2);
                 }
 
 				// Cleanup runs for every file, including after a failed sign. The source is always
@@ -264,8 +264,8 @@ public class ClassNFe
 				// only the final authorized file is kept.
 				lb_caux:
                 BD1.remove2(fn1);
-                BD1.remove2(fn33);
-                if(erro_out == 1 && tpR21 == 1)
+                BD1.remove2(fnTmp);
+                if(assina == 1 && useTmp == 1)
                     BD1.remove2(fn1x);
 
                 // An event run processes only the first file of the list.
@@ -295,14 +295,14 @@ public class ClassNFe
     {
         int  ii, kk, jj;
         int  ret = 1;
-        string s, ss, qr1, qrCode, urlChave, cUF, tg27, tg28, tg29, chN46, cscH57, caux;
+        string s, ss, qr1, qrCode, urlChave, cUF, dhEmi, vNF, digVal, mod, hashTxt, caux;
         ClassBank CBk = new ClassBank();
         XmlDocument Xmldoc1 = new XmlDocument();
 
         Xmldoc1.Load(fn2);
 
-        chN46 = Xml2.GetTag2(Xmldoc1, "mod", 0);
-        if((chN46 == m58 || chN46 == m65))
+        mod = Xml2.GetTag2(Xmldoc1, "mod", 0);
+        if((mod == m58 || mod == m65))
         {
             if(ctr == 201 || ctr == 202 || ctr == 203 || ctr == 209 || (ctr == 210))
             {
@@ -313,56 +313,56 @@ public class ClassNFe
                 // The lookup key is "SVRS0" plus the model for manifests, and the state followed
                 // by "000" and the model for invoices. Action codes 211 and 212 select the QR base
                 // URL and the query URL.
-                cUF = (chN46 == m58 ? "SVRS0" + chN46 : (cmd1.sUF + "000" + chN46));
+                cUF = (mod == m58 ? "SVRS0" + mod : (cmd1.sUF + "000" + mod));
                 qrCode = BD1.FindUrlWebServ(211, cUF, cmd1.verW, TpEmi9(cmd1.tpEmis), cmd1.tpAmb, 0); // Tag qrCode
                 if(qrCode == "")
                 {
-					BD1.MsgBoxStop1("Endereço QR Code não encontrado.", (chN46 == m58 ? "infMDFeSupl" : "infNFeSupl"));
+					BD1.MsgBoxStop1("Endereço QR Code não encontrado.", (mod == m58 ? "infMDFeSupl" : "infNFeSupl"));
                     goto lb_out;
                 }
 
                 // Manifests have no urlChave tag. The placeholder "x" only keeps the emptiness
                 // check from failing.
-                urlChave = (chN46 == m58 ? "x" : BD1.FindUrlWebServ(212, cUF, cmd1.verW, TpEmi9(cmd1.tpEmis), cmd1.tpAmb, 0)); // Tag url
+                urlChave = (mod == m58 ? "x" : BD1.FindUrlWebServ(212, cUF, cmd1.verW, TpEmi9(cmd1.tpEmis), cmd1.tpAmb, 0)); // Tag url
                 if(urlChave == "")
                 {
 					BD1.MsgBoxStop1("Endereço consulta NF não encontrado.", "infNFeSupl");
                     goto lb_out;
                 }
 
-				s = Xml2.GetAtt1(Xmldoc1, (chN46 == m58 ? "infMDFe" : "infNFe"), "Id", 0); // 2.4.3 - Atributo Id com 50 dígitos (incluindo o prefixo "MDFe"), com a identificação da MDF-e que o QR-Code está sendo criado.
+				s = Xml2.GetAtt1(Xmldoc1, (mod == m58 ? "infMDFe" : "infNFe"), "Id", 0); // 2.4.3 - Atributo Id com 50 dígitos (incluindo o prefixo "MDFe"), com a identificação da MDF-e que o QR-Code está sendo criado.
 				// Drops the Id prefix to leave the bare access key. "NFe" is 3 characters and
 				// "MDFe" is 4, so "NFe" followed by a 44-digit key yields the 44 digits.
-				qr1 = s.Substring(chN46 == m58 ? 4 : 3);
+				qr1 = s.Substring(mod == m58 ? 4 : 3);
 
-                if(chN46 == m58 && cmd1.tpEmis <= 8)
+                if(mod == m58 && cmd1.tpEmis <= 8)
                     qrCode = qrCode + "?" + "chMDFe=" + qr1 + "&" + "tpAmb=" + cmd1.tpAmb;
-                else if(chN46 == m65 && cmd1.tpEmis <= 8)
+                else if(mod == m65 && cmd1.tpEmis <= 8)
                     qrCode = qrCode + "?p=" + qr1 + "|2|" + cmd1.tpAmb + "|" + cmd1.cscId + "|" + CBk.HashCode1(qr1 + "|2|" + cmd1.tpAmb + "|" + cmd1.cscId + cmd1.cscCo, 1, 0);
-                else if(chN46 == m58 && cmd1.tpEmis == 9)
+                else if(mod == m58 && cmd1.tpEmis == 9)
                 {
-                    cscH57 = "";
-                    qrCode = qrCode + "?" + "chMDFe=" + qr1 + "&" + "tpAmb=" + cmd1.tpAmb + "&" + "sign=" + cscH57;
+                    hashTxt = "";
+                    qrCode = qrCode + "?" + "chMDFe=" + qr1 + "&" + "tpAmb=" + cmd1.tpAmb + "&" + "sign=" + hashTxt;
                 }
-                else if(chN46 == m65 && cmd1.tpEmis == 9)
+                else if(mod == m65 && cmd1.tpEmis == 9)
                 {
                     s = Xml2.GetTag2(Xmldoc1, "dhEmi", 0);
-                    tg27 = Conio.utctodat1(s);
+                    dhEmi = Conio.utctodat1(s);
 
-                    tg28 = Xml2.GetTag2(Xmldoc1, "vNF", 0);
+                    vNF = Xml2.GetTag2(Xmldoc1, "vNF", 0);
 
                     s = Xml2.GetTag2(Xmldoc1, "DigestValue", 0);
-                    tg29 = Conio.atohexa(s);
+                    digVal = Conio.atohexa(s);
 
-                    cscH57 = qr1 + "|2|" + cmd1.tpAmb + "|" + tg27 + "|" + tg28 + "|" + tg29 + "|" + cmd1.cscId + cmd1.cscCo;
-                    qrCode = qrCode + "?p=" + qr1 + "|2|" + cmd1.tpAmb + "|" + tg27 + "|" + tg28 + "|" + tg29 + "|" + cmd1.cscId + "|" + CBk.HashCode1(cscH57, 1, 0);
+                    hashTxt = qr1 + "|2|" + cmd1.tpAmb + "|" + dhEmi + "|" + vNF + "|" + digVal + "|" + cmd1.cscId + cmd1.cscCo;
+                    qrCode = qrCode + "?p=" + qr1 + "|2|" + cmd1.tpAmb + "|" + dhEmi + "|" + vNF + "|" + digVal + "|" + cmd1.cscId + "|" + CBk.HashCode1(hashTxt, 1, 0);
                 }
                 else
                     qrCode = "";
 
                 s = Xmldoc1.OuterXml;
 
-                ss = (chN46 == m58 ? "</infMDFe>" : "</infNFe>");
+                ss = (mod == m58 ? "</infMDFe>" : "</infNFe>");
 
                 // Plain text search for the first occurrence of the closing tag. ii ends just past
                 // it, so the text is split into what precedes the supplement (caux) and the
@@ -381,13 +381,13 @@ public class ClassNFe
                 }
 
                 if(caux == "")
-					BD1.MsgBoxStop1("Tag " + ss + " não encontrada.", (chN46 == m58 ? "infMDFeSupl" : "infNFeSupl"));
+					BD1.MsgBoxStop1("Tag " + ss + " não encontrada.", (mod == m58 ? "infMDFeSupl" : "infNFeSupl"));
                 else
                 {
-                    if(chN46 == m58)
+                    if(mod == m58)
                         caux = caux + Xml2.fpXmlt1("infMDFeSupl") + Xml2.fpXmlsC("qrCodMDFe", qrCode) + Xml2.fpXmlt2("infMDFeSupl");
 
-                    if(chN46 == m65)
+                    if(mod == m65)
                     {
                         caux = caux + Xml2.fpXmlt1("infNFeSupl") + Xml2.fpXmlsC("qrCode", qrCode) + Xml2.fpXmlsa("urlChave", urlChave) + Xml2.fpXmlt2("infNFeSupl");
                     }
@@ -397,7 +397,7 @@ public class ClassNFe
                     caux = caux + Conio.Substring2(s, ii, jj - ii);
 
 					if(BD1.SaveFileW1(fn2, caux) == 0)
-						BD1.MsgBoxStop1("Erro ao gravar o arquivo com o QR Code.", (chN46 == m58 ? "infMDFeSupl" : "infNFeSupl"));
+						BD1.MsgBoxStop1("Erro ao gravar o arquivo com o QR Code.", (mod == m58 ? "infMDFeSupl" : "infNFeSupl"));
 					else
 						ret = 1;
                 }
@@ -422,8 +422,8 @@ public class ClassNFe
         int iGeraArq = 1;
         int iii, jjjj, aux2;
         int protNF = 0;
-        int protT4DFe_tipoNF = 0;
-        int erroCarquivo = 0;
+        int tipoDFe = 0;
+        int retArq = 0;
         // Number of receipt polls allowed: 15 when the run started as a send, and 1 for a direct
         // receipt request.
         int numLoteQsn = (ctr == 201 ? 15 : 1);
@@ -434,11 +434,11 @@ public class ClassNFe
         string RetWS2 = "";
         string TagVers = "";
         string fl_nfe03, fl_nfe02;
-        string Ver_Arq_nfe04 = "";
+        string VerArq = "";
         string auxAq;
         string RetWS_nfe05 = "";
         string nfeFinEnv, dirDFe;
-        string buf2_003aux;
+        string bufTag;
         XmlDocument Xmldoc1 = new XmlDocument();
         XmlDocument Xmldoc2 = new XmlDocument();
         XmlNode oNode;
@@ -601,33 +601,33 @@ public class ClassNFe
 						nfeFinEnv = NameXml900(cmd1.di3, fna1);
 						if(ctr == 203 && BD1.FileExists(fnaux) == false)
 						{
-							erroCarquivo = 1;
+							retArq = 1;
 							goto lb_carq;
 						}
 
 						if(ctr == 203 && BD1.FileExists(nfeFinEnv) == true)
 						{
-							erroCarquivo = 1;
+							retArq = 1;
 							goto lb_carq;
 						}
 						Xmldoc1.Load((ctr == 203 ? fnaux : fn12));
 
-						buf2_003aux = (cmd1.mod == m58 ? "infMDFe" : "enviNFe");
+						bufTag = (cmd1.mod == m58 ? "infMDFe" : "enviNFe");
 
-						Ver_Arq_nfe04 = Xml2.GetAtt1(Xmldoc1, buf2_003aux, "versao", 0);
-						if(Ver_Arq_nfe04 == "")
+						VerArq = Xml2.GetAtt1(Xmldoc1, bufTag, "versao", 0);
+						if(VerArq == "")
 						{
 							iGeraArq = 0;
-							RetWS_nfe05 = RetWS_nfe05 + "\nVersão " + buf2_003aux + " não encontrada no arquivo enviado.";
+							RetWS_nfe05 = RetWS_nfe05 + "\nVersão " + bufTag + " não encontrada no arquivo enviado.";
 							goto lb_carq;
 						}
 
 						RetWS = Xml2.CabXml1Utf(0);
-						RetWS += Xml2.CabXml2NF1((cmd1.mod == m58 ? "mdfeProc" : "nfeProc"), (cmd1.mod == m58 ? 1 : 0), Ver_Arq_nfe04);
+						RetWS += Xml2.CabXml2NF1((cmd1.mod == m58 ? "mdfeProc" : "nfeProc"), (cmd1.mod == m58 ? 1 : 0), VerArq);
 
 						auxAq = (cmd1.mod == m58 ? "MDFe" : "NFe");
-						RetWS += buf2_003aux = Xml2.GetTag1(Xmldoc1, auxAq, -1);
-						if(buf2_003aux == "")
+						RetWS += bufTag = Xml2.GetTag1(Xmldoc1, auxAq, -1);
+						if(bufTag == "")
 						{
 							iGeraArq = 0;
 							RetWS_nfe05 = RetWS_nfe05 + "\nTag " + auxAq + " não encontrada no arquivo enviado.";
@@ -635,8 +635,8 @@ public class ClassNFe
 						}
 
 						auxAq = (cmd1.mod == m58 ? "protMDFe" : "protNFe");
-						RetWS += buf2_003aux = Xml2.GetTag1(Xmldoc2, auxAq, -1);
-						if(buf2_003aux == "")
+						RetWS += bufTag = Xml2.GetTag1(Xmldoc2, auxAq, -1);
+						if(bufTag == "")
 						{
 							iGeraArq = 0;
 							RetWS_nfe05 = RetWS_nfe05 + "\nTag " + auxAq + " não encontrada no retorno.";
@@ -652,10 +652,10 @@ public class ClassNFe
 							goto lb_carq;
 						}
 
-						erroCarquivo = 1;
+						retArq = 1;
 					}
 					else if(ctr == 203 && Conio.atoi(fl_nfe03) >= 1 && Conio.atoi(fl_nfe03) <= 199)
-						erroCarquivo = 1;
+						retArq = 1;
 					else if(ctr == 204)
 					{
 						Xmldoc1.Load(fn12);
@@ -664,8 +664,8 @@ public class ClassNFe
 						// registered event status are stored as procEventoNFe.
 						if(tpEvento(Xmldoc1, 0) == 0 && fl_nfe03 == "128" && (fl_nfe02 == "135" || fl_nfe02 == "136" || fl_nfe02 == "151" || fl_nfe02 == "155"))
 						{
-							Ver_Arq_nfe04 = Xml2.GetAtt1(Xmldoc1, "envEvento", "versao", 0);
-							if(Ver_Arq_nfe04 == "")
+							VerArq = Xml2.GetAtt1(Xmldoc1, "envEvento", "versao", 0);
+							if(VerArq == "")
 							{
 								iGeraArq = 0;
 								RetWS_nfe05 = RetWS_nfe05 + "\nVersão envEvento não encontrada no arquivo enviado.";
@@ -673,18 +673,18 @@ public class ClassNFe
 							}
 
 							RetWS = Xml2.CabXml1Utf(0);
-							RetWS += Xml2.CabXml2NF1("procEventoNFe", 0, Ver_Arq_nfe04);
+							RetWS += Xml2.CabXml2NF1("procEventoNFe", 0, VerArq);
 
-							RetWS += buf2_003aux = Xml2.GetTag1(Xmldoc1, "evento", -1);
-							if(buf2_003aux == "")
+							RetWS += bufTag = Xml2.GetTag1(Xmldoc1, "evento", -1);
+							if(bufTag == "")
 							{
 								iGeraArq = 0;
 								RetWS_nfe05 = RetWS_nfe05 + "\nTag evento não encontrada no arquivo enviado.";
 								goto lb_carq;
 							}
 
-							RetWS += buf2_003aux = Xml2.GetTag1(Xmldoc2, "retEvento", -1);
-							if(buf2_003aux == "")
+							RetWS += bufTag = Xml2.GetTag1(Xmldoc2, "retEvento", -1);
+							if(bufTag == "")
 							{
 								iGeraArq = 0;
 								RetWS_nfe05 = RetWS_nfe05 + "\nTag retEvento não encontrada no retorno.";
@@ -701,7 +701,7 @@ public class ClassNFe
 								goto lb_carq;
 							}
 
-							erroCarquivo = 1;
+							retArq = 1;
 						}
 						else if(tpEvento(Xmldoc1, 0) == 1 && fl_nfe03 == "128")
 						{
@@ -709,10 +709,10 @@ public class ClassNFe
 							while((RetWS = Xml2.GetTag2(Xmldoc2, "chNFe", aux2 = aux2 + 1)) != "")
 								SaveTr4Evento(RetWS, Xml2.GetTag2(Xmldoc2, "cStat", aux2 + 1), Xml2.GetTag2(Xmldoc2, "xMotivo", aux2 + 1));
 
-							erroCarquivo = 1;
+							retArq = 1;
 						}
 						else if(tpEvento(Xmldoc1, 0) == 2 && (fl_nfe03 == "134" || fl_nfe03 == "135" || fl_nfe03 == "136"))
-							erroCarquivo = 1;
+							retArq = 1;
 					}
 					else if(ctr == 205 && fl_nfe03 == "102")
 					{
@@ -724,10 +724,10 @@ public class ClassNFe
 							RetWS_nfe05 += "\nErro ao gravar o arquivo XML final.";
 							goto lb_carq;
 						}
-						erroCarquivo = 1;
+						retArq = 1;
 					}
 					else if(ctr == 206)
-						erroCarquivo = 1;
+						retArq = 1;
 					else if(ctr == 208)
 					{
 						RetWS = Xml2.GetTag2(Xmldoc2, "ultNSU", 0);
@@ -741,7 +741,7 @@ public class ClassNFe
 						SaveTr4DistDFe("3", Conio.ltoa(ProtNSU), "", "", "MAXIMO", "", "NSU", "");
 
 						if(fl_nfe03 == "137" || fl_nfe03 == "138")
-							erroCarquivo = 1;
+							retArq = 1;
 
 						if(fl_nfe03 != "138")
 							goto lb_carq;
@@ -770,7 +770,7 @@ public class ClassNFe
 							if(BD1.ExtractZipFile(RetWS, RetWS1) != 0)
 							{
 								SaveTr4DistDFe("1", "0", "", "", "ERRO AO DESCOMPACTAR ARQUIVO", "", "MSG", "");
-								erroCarquivo = 2;
+								retArq = 2;
 								goto lb_next;
 							}
 
@@ -785,54 +785,54 @@ public class ClassNFe
 
 							if(Xml2.GetTag2(Xmldoc1, "nfeProc", 0) != "")
 							{
-								protT4DFe_tipoNF = 0;
+								tipoDFe = 0;
 								dirDFe = NameXmlDi4(cmd1.di3, "NF", Xmldoc1, "dhEmi");
 								RetWS = NameXml900(dirDFe, RetWS);
 							}
 							else if(Xml2.GetTag2(Xmldoc1, "cteProc", 0) != "")
 							{
-								protT4DFe_tipoNF = 0;
+								tipoDFe = 0;
 								dirDFe = NameXmlDi4(cmd1.di3, "NF", Xmldoc1, "dhEmi");
 								RetWS = NameXml900(dirDFe, RetWS);
 							}
 							else if(Xml2.GetTag2(Xmldoc1, "resNFe", 0) != "")
 							{
-								protT4DFe_tipoNF = 1;
+								tipoDFe = 1;
 								dirDFe = NameXmlDi4(cmd1.di3, "Resumo", Xmldoc1, "dhEmi");
 								RetWS = NameXml900(dirDFe, RetWS + "-resNFe");
 							}
 							else if(Xml2.GetTag2(Xmldoc1, "procEventoNFe", 0) != "")
 							{
-								protT4DFe_tipoNF = 2;
+								tipoDFe = 2;
 								dirDFe = NameXmlDi4(cmd1.di3, "Evento", Xmldoc1, "dhEvento");
 								RetWS = NameXml900(dirDFe, RetWS + "-procEventoNFe." + ProtNSU);
 							}
 							else if(Xml2.GetTag2(Xmldoc1, "resEvento", 0) != "")
 							{
-								protT4DFe_tipoNF = 3;
+								tipoDFe = 3;
 								dirDFe = NameXmlDi4(cmd1.di3, "Evento", Xmldoc1, "dhEvento");
 								RetWS = NameXml900(dirDFe, RetWS + "-resEvento." + ProtNSU);
 							}
 							else
 							{
-								protT4DFe_tipoNF = 9;
+								tipoDFe = 9;
 								dirDFe = NameXmlDi4(cmd1.di3, "DFe", Xmldoc1, "dhEvento");
 								RetWS = NameXml900(dirDFe, RetWS + "-DFe." + ProtNSU);
 							}
 
-							// A copy or unzip failure marks erroCarquivo 2 and continues with the
+							// A copy or unzip failure marks retArq 2 and continues with the
 							// next document. After the loop it is reported once and turned back
 							// into 1.
 							if(BD1.CopyFile2(RetWS1, RetWS) != 0)
 							{
 								SaveTr4DistDFe("1", "0", "", "", "ERRO AO COPIAR ARQUIVO", "", "MSG", "");
-								erroCarquivo = 2;
+								retArq = 2;
 							}
 							else
 							{
 								BD1.remove2(RetWS1);
-								SaveTr4DistDFe("0", Conio.ltoa(ProtNSU), auxAq, Xml2.GetTag2(Xmldoc1, (protT4DFe_tipoNF <= 1 ? "dhEmi" : "dhEvento"), 0), Xml2.GetTag2(Xmldoc1, (protT4DFe_tipoNF <= 1 ? "xNome" : "xEvento"), 0), (protT4DFe_tipoNF <= 1 ? Xml2.GetTag2(Xmldoc1, "vNF", 0) : "0.00"),
-								(protT4DFe_tipoNF == 0 ? "NF" : protT4DFe_tipoNF == 1 ? "NFR" : protT4DFe_tipoNF == 2 ? "EV" : protT4DFe_tipoNF == 3 ? "EVR" : ""), RetWS);
+								SaveTr4DistDFe("0", Conio.ltoa(ProtNSU), auxAq, Xml2.GetTag2(Xmldoc1, (tipoDFe <= 1 ? "dhEmi" : "dhEvento"), 0), Xml2.GetTag2(Xmldoc1, (tipoDFe <= 1 ? "xNome" : "xEvento"), 0), (tipoDFe <= 1 ? Xml2.GetTag2(Xmldoc1, "vNF", 0) : "0.00"),
+								(tipoDFe == 0 ? "NF" : tipoDFe == 1 ? "NFR" : tipoDFe == 2 ? "EV" : tipoDFe == 3 ? "EVR" : ""), RetWS);
 							}
 
 							lb_next:;
@@ -842,10 +842,10 @@ public class ClassNFe
 						// processed.
 						BD1.deltree(nfeFinEnv);
 
-						if(erroCarquivo == 2)
+						if(retArq == 2)
 						{
 							RetWS_nfe05 += "\nErro ao descompactar ou copiar arquivo.";
-							erroCarquivo = 1;
+							retArq = 1;
 						}
 					}
 
@@ -958,13 +958,13 @@ public class ClassNFe
 						// is never overwritten. Both skips still count as success.
 						if(ctr == 1203 && Xml2.GetTag2(Xmldoc1, "emit", 0) != "0")
 						{
-							erroCarquivo = 1;
+							retArq = 1;
 							goto lb_carq;
 						}
 
 						if(ctr == 1203 && BD1.FileExists(nfeFinEnv))
 						{
-							erroCarquivo = 1;
+							retArq = 1;
 							goto lb_carq;
 						}
 
@@ -979,7 +979,7 @@ public class ClassNFe
 							RetWS_nfe05 = RetWS_nfe05 + "\nErro ao gravar o arquivo XML final.";
 						}
 						else
-							erroCarquivo = 1;
+							retArq = 1;
 					}
 
                     goto lb_carq;
@@ -998,7 +998,7 @@ public class ClassNFe
             // ProtST2 text.
             RetWS_nfe05 = RetWS_nfe05 + CerD.ValCert(x509c2, 1) + (ctr == 206 ? Mail.ProtST2() : "");
 
-            if(erroCarquivo == 0)
+            if(retArq == 0)
                 BD1.MsgBoxStop1(RetWS_nfe05, NamAct(ctr));
             else
                 BD1.MsgBoxInfo1(RetWS_nfe05, NamAct(ctr));
@@ -1013,7 +1013,7 @@ public class ClassNFe
         if(iGeraArq == 1)
             BD1.remove2(fn12);
 
-        return erroCarquivo;
+        return retArq;
     }
 
     /// <summary>
@@ -1379,10 +1379,10 @@ public class ClassNFe
                     oNode = mdfeRecepcaoSinc.mdfeRecepcao(BD1.CompactZipStr64(Xmldoc1.OuterXml));
                     ret = oNode.OuterXml;
                 }
-                catch(Exception ec884)
+                catch(Exception ec10)
                 {
                     retA = 1;
-                    ret = ec884.Message;
+                    ret = ec10.Message;
                 }
 			}
 			else if(cy_env == 58 && ctr == 203)
