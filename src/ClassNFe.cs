@@ -295,7 +295,7 @@ public class ClassNFe
     {
         int  ii, kk, jj;
         int  ret = 1;
-        string s, ss, qr1, qrCode, urlChave, cUF, dhEmi, vNF, digVal, mod, hashTxt, caux;
+        string s, ss, qr1, qrCode, urlChave, cUF, diaEmi, vNF, digVal, mod, hashTxt, caux;
         ClassBank CBk = new ClassBank();
         XmlDocument Xmldoc1 = new XmlDocument();
 
@@ -347,15 +347,15 @@ public class ClassNFe
                 else if(mod == m65 && cmd1.tpEmis == 9)
                 {
                     s = Xml2.GetTag2(Xmldoc1, "dhEmi", 0);
-                    dhEmi = Conio.utctodat1(s);
+                    diaEmi = Conio.utctodat1(s);
 
                     vNF = Xml2.GetTag2(Xmldoc1, "vNF", 0);
 
                     s = Xml2.GetTag2(Xmldoc1, "DigestValue", 0);
                     digVal = Conio.atohexa(s);
 
-                    hashTxt = qr1 + "|2|" + cmd1.tpAmb + "|" + dhEmi + "|" + vNF + "|" + digVal + "|" + cmd1.cscId + cmd1.cscCo;
-                    qrCode = qrCode + "?p=" + qr1 + "|2|" + cmd1.tpAmb + "|" + dhEmi + "|" + vNF + "|" + digVal + "|" + cmd1.cscId + "|" + CBk.HashCode1(hashTxt, 1, 0);
+                    hashTxt = qr1 + "|2|" + cmd1.tpAmb + "|" + diaEmi + "|" + vNF + "|" + digVal + "|" + cmd1.cscId + cmd1.cscCo;
+                    qrCode = qrCode + "?p=" + qr1 + "|2|" + cmd1.tpAmb + "|" + diaEmi + "|" + vNF + "|" + digVal + "|" + cmd1.cscId + "|" + CBk.HashCode1(hashTxt, 1, 0);
                 }
                 else
                     qrCode = "";
